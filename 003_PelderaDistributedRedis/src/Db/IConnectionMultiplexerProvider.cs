@@ -1,0 +1,11 @@
+using System;
+using StackExchange.Redis;
+
+namespace Peldera.Distributed.Redis.Db
+{
+    public interface IConnectionMultiplexerProvider
+    {
+        /// <inheritdoc cref="ConnectionMultiplexer"/>
+        Lazy<IConnectionMultiplexer> Connect(ConfigurationOptions options);
+    }
+}
