@@ -192,7 +192,7 @@ public sealed partial class YarnDependencyResolver : IDependencyResolver
 	)
 	{
 		// When no path is given, the default .yarnrc beside the manifest is used with empty
-		// original content, so a later restore writes an empty string to that path.
+		// original content, so a later restore removes the file that BuildProxies may create there.
 		var configFileOriginalContent = string.Empty;
 		if (yarnrcFile.IsNullOrEmpty())
 		{

@@ -106,7 +106,7 @@ namespace Peldera.Distributed.Redis.Consumer
                                                                                        count: 100,
                                                                                        consumerName: RedisValue.Null,
                                                                                        startId,
-                                                                                       maxPendingId: null)).IsNullOrEmpty())
+                                                                                       maxId: null)).IsNullOrEmpty())
             {
                 // The same threshold is passed as the claim's minimum idle time, so a message
                 // another consumer claims or touches in the meantime comes back empty and is

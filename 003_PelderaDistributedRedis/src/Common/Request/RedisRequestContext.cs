@@ -57,9 +57,8 @@ namespace Peldera.Distributed.Redis.Common.Request
             TenantId = tenantIdObject?.ToString() ?? "Unknown";
 
             //retrieve Trace context
-            metadataDictionary.TryGetValue(nameof(ApmTraceContext), out var apmTraceDataObject);
-            // The trace data is read under the key "ApmTraceContext", while ToJsonString writes it
-            // as "ApmTraceData".
+            metadataDictionary.TryGetValue("ApmTraceData", out var apmTraceDataObject);
+            // The trace data is read under the key "ApmTraceData", the name ToJsonString writes.
             ApmTraceContext = new TraceContext(apmTraceDataObject?.ToString());
         }
 

@@ -1,0 +1,8 @@
+namespace Peldera.Distributed.Redis.Configuration
+{
+    public enum ConnectionReconnectRetryPolicyType
+    {
+        Exponential,
+        Linear
+    }
+}
