@@ -2,6 +2,7 @@
 var rest = args.Skip(1).ToArray();
 return args.FirstOrDefault() switch
 {
+    "syft" => await SyftExample.Run(rest),
     _ => Usage()
 };
 
