@@ -3,6 +3,7 @@ var rest = args.Skip(1).ToArray();
 return args.FirstOrDefault() switch
 {
     "pods" => await PodsExample.Run(rest),
+    "syft" => await SyftExample.Run(rest),
     _ => Usage()
 };
 
