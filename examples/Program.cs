@@ -2,6 +2,7 @@
 var rest = args.Skip(1).ToArray();
 return args.FirstOrDefault() switch
 {
+    "redis" => await RedisExample.Run(rest),
     _ => Usage()
 };
 

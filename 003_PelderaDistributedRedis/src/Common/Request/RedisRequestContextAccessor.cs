@@ -24,10 +24,10 @@ namespace Peldera.Distributed.Redis.Common.Request
             get => RedisRequestContextCurrent.Value?.Context;
             set
             {
-                // Blanking the shared holder first makes the old context disappear for every flow
-                // that captured it, not just this one.
+                // Blanking the shared holder first makes an old, replaced context disappear for
+                // every flow that captured it; the same context stored again is kept for them.
                 var holder = RedisRequestContextCurrent.Value;
-                if (holder != null)
+                if (holder != null && holder.Context != value)
                 {
                     holder.Context = null;
                 }
