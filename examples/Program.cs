@@ -4,6 +4,7 @@ return args.FirstOrDefault() switch
 {
     "pods" => await PodsExample.Run(rest),
     "syft" => await SyftExample.Run(rest),
+    "redis" => await RedisExample.Run(rest),
     _ => Usage()
 };
 
