@@ -62,6 +62,13 @@ namespace BusinessLogic.Cache
     public interface IDockerCacheHandler
     {
         Task<IDictionary<string, IEnumerable<SystemPackageDto>>> GetData(IEnumerable<string> layerIds);
+
+        /// <summary>
+        /// The distribution of each given layer that holds an os-release.
+        /// </summary>
+        Task<IDictionary<string, string>> GetDistributions(IEnumerable<string> layerIds);
+
+        Task PutData(string layerId, IEnumerable<SystemPackageDto> packages, string? distribution);
     }
 }
 

@@ -1,3 +1,4 @@
+using BusinessLogic.LayerDownloader;
 using Newtonsoft.Json;
 
 namespace Domain
@@ -39,6 +40,12 @@ namespace Domain
         public string? Distribution { get; set; }
         public string? LayerId { get; set; }
         public string? ImageId { get; set; }
+
+        /// <summary>
+        /// The image's layers from the registry, bottom first; not part of the result's JSON.
+        /// </summary>
+        [JsonIgnore]
+        public List<LayerNode> Layers { get; set; } = new();
 
         public string GetKey() => $"{StageName}|{ContainerRegistryHost}/{ImageName}:{ImageTag}";
     }
