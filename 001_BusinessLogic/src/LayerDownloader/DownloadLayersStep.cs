@@ -3,7 +3,6 @@ using System.Text.RegularExpressions;
 using BusinessLogic.Exceptions;
 using BusinessLogic.HttpRequests;
 using Domain;
-using Domain.Registry;
 using Newtonsoft.Json.Linq;
 using Peldera.Logging.Abstractions.Interfaces;
 
@@ -16,7 +15,6 @@ namespace BusinessLogic.LayerDownloader;
 public class DownloadLayersStep : IDownloadLayersStep
 {
     public const string LayersFolderName = ".image-layers";
-    private const string DockerHubHost = "registry-1.docker.io";
     private const string ManifestTypes = "application/vnd.oci.image.index.v1+json, application/vnd.oci.image.manifest.v1+json, " +
         "application/vnd.docker.distribution.manifest.list.v2+json, application/vnd.docker.distribution.manifest.v2+json";
 
@@ -144,13 +142,11 @@ public class DownloadLayersStep : IDownloadLayersStep
 
     private static string GetBaseUrl(ContainerStage stage)
     {
-        var host = stage.ContainerRegistry == ContainerRegistry.DockerHub ? DockerHubHost : stage.ContainerRegistryHost;
-        var name = stage.ContainerRegistry == ContainerRegistry.DockerHub && !stage.ImageName.Contains('/') ? "library/" + stage.ImageName : stage.ImageName;
-        var hostName = new Uri("http://" + host).Host;
+        var hostName = new Uri("http://" + stage.ContainerRegistryHost).Host;
         var loopback = hostName == "localhost" || (IPAddress.TryParse(hostName.Trim('[', ']'), out var address) && IPAddress.IsLoopback(address));
-        return $"{(loopback ? "http" : "https")}://{host}/v2/{name}";
+        return $"{(loopback ? "http" : "https")}://{stage.ContainerRegistryHost}/v2/{stage.ImageName}";
     }
 
     private static string GetImageReference(ContainerStage stage)
-        => (stage.ContainerRegistryHost.Length > 0 ? stage.ContainerRegistryHost + "/" : "") + stage.ImageName + ":" + stage.ImageTag;
+        => $"{stage.ContainerRegistryHost}/{stage.ImageName}:{stage.ImageTag}";
 }
