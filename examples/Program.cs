@@ -5,6 +5,7 @@ return args.FirstOrDefault() switch
     "pods" => await PodsExample.Run(rest),
     "syft" => await SyftExample.Run(rest),
     "redis" => await RedisExample.Run(rest),
+    "images" => await ImagesExample.Run(rest),
     _ => Usage()
 };
 
