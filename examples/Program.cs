@@ -2,6 +2,7 @@
 var rest = args.Skip(1).ToArray();
 return args.FirstOrDefault() switch
 {
+    "yarn" => await YarnExample.Run(rest),
     _ => Usage()
 };
 

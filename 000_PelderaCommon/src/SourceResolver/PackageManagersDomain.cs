@@ -101,6 +101,11 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models.DependenciesScan
         public string Version { get; init; }
         public bool IsDev { get; init; }
         public List<ResolvedDependencyV2> Dependencies { get; init; } = new();
+
+        /// <summary>
+        /// Set in the flat (old tree) form only: "name@version" of each package that depends on this one.
+        /// </summary>
+        public List<string>? Parents { get; init; }
     }
 
     public sealed class DependencyResolutionResult
@@ -173,6 +178,11 @@ namespace Peldera.SourceResolver.PackageManagersDomain.NewTreeBuilder
         void SetDependencyResolverStatus(DependencyResolverStatus status);
         void SetMessage(string message);
         void AddPotentialPrivatePackage(IEnumerable<MissingPackage> production, IEnumerable<MissingPackage> dev);
+
+        /// <summary>
+        /// Adds a direct dependency of the manifest with the tree of what it depends on.
+        /// </summary>
+        void AddDependency(ResolvedDependencyV2 dependency);
         DependencyResolutionResult EndDependencyResolution();
         DependencyResolutionResult EndDependencyResolutionOldTree();
     }
