@@ -129,11 +129,12 @@ public sealed partial class YarnDependencyResolver : IDependencyResolver
 				await _yarnConfig.CleanYarnPath(configList);
 			}
 
-			// This check runs after CleanYarnPath, but the early return skips the restore in the
-			// finally block below, so any edit made by CleanYarnPath stays on disk.
+			// This check runs after CleanYarnPath, so the early return restores what it edited.
 			if (!await _yarnCommandExecutor.IsInstalled())
 			{
 				_logger.Error("Yarn package manager is not installed");
+				_fileSystem.RestoreContent(yarnRcYmlFile, ymlConfigOriginalContent);
+				_fileSystem.RestoreContent(yarnrcFile, configFileOriginalContent);
 				return _dependencyResolutionService.EndDependencyResolution().ToArray();
 			}
 
@@ -169,9 +170,10 @@ public sealed partial class YarnDependencyResolver : IDependencyResolver
 			finally
 			{
 				// Runs whether resolution succeeds or throws, undoing proxy and path edits to both
-				// config files.
-				_fileSystem.RestoreContent(yarnrcFile, configFileOriginalContent);
+				// config files. An option left empty falls on the default .yarnrc with empty content,
+				// so the yml one is restored first and a given .yarnrc at that path is written last.
 				_fileSystem.RestoreContent(yarnRcYmlFile, ymlConfigOriginalContent);
+				_fileSystem.RestoreContent(yarnrcFile, configFileOriginalContent);
 			}
 			
 			// Results stay null only when an exception was caught, and the results are then built
