@@ -6,6 +6,7 @@ return args.FirstOrDefault() switch
     "syft" => await SyftExample.Run(rest),
     "redis" => await RedisExample.Run(rest),
     "images" => await ImagesExample.Run(rest),
+    "yarn" => await YarnExample.Run(rest),
     _ => Usage()
 };
 
