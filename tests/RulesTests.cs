@@ -12,6 +12,9 @@ using Peldera.SourceResolver.Yarn.Proxy;
 using StackExchange.Redis;
 using Xunit;
 
+// Containers of the Redis library share one static connection: test classes run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Backend.Tests;
 
 public class ResultBuilderStepTests
