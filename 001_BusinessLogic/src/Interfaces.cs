@@ -61,12 +61,10 @@ namespace BusinessLogic.Cache
 {
     public interface IDockerCacheHandler
     {
-        Task<IDictionary<string, IEnumerable<SystemPackageDto>>> GetData(IEnumerable<string> layerIds);
-
         /// <summary>
-        /// The distribution of each given layer that holds an os-release.
+        /// The packages of each given layer found in the cache, as CachedLayerPackages.
         /// </summary>
-        Task<IDictionary<string, string>> GetDistributions(IEnumerable<string> layerIds);
+        Task<IDictionary<string, IEnumerable<SystemPackageDto>>> GetData(IEnumerable<string> layerIds);
 
         Task PutData(string layerId, IEnumerable<SystemPackageDto> packages, string? distribution);
     }

@@ -13,8 +13,7 @@ namespace Peldera.SourceResolver.PackageManagersDomain
     {
         PackageManager,
         Yarn,
-        cocoapods,
-        Poetry
+        cocoapods
     }
 
     public enum DependencyResolverStatus

@@ -20,28 +20,35 @@ public class DockerCacheHandler : IDockerCacheHandler
     }
 
     public async Task<IDictionary<string, IEnumerable<SystemPackageDto>>> GetData(IEnumerable<string> layerIds)
-        => (await GetEntries(layerIds)).ToDictionary(e => e.Key, e => (IEnumerable<SystemPackageDto>)e.Value.Packages);
-
-    public async Task<IDictionary<string, string>> GetDistributions(IEnumerable<string> layerIds)
-        => (await GetEntries(layerIds)).Where(e => e.Value.Distribution != null).ToDictionary(e => e.Key, e => e.Value.Distribution!);
-
-    public Task PutData(string layerId, IEnumerable<SystemPackageDto> packages, string? distribution)
-        => _cacheProvider.PutValue(KeyPrefix + layerId, new LayerEntry(packages.ToList(), distribution), Expiration);
-
-    private async Task<Dictionary<string, LayerEntry>> GetEntries(IEnumerable<string> layerIds)
     {
-        var entries = new Dictionary<string, LayerEntry>();
+        var entries = new Dictionary<string, IEnumerable<SystemPackageDto>>();
         foreach (var layerId in layerIds.Distinct())
         {
             var entry = await _cacheProvider.GetValue<LayerEntry>(KeyPrefix + layerId);
             if (entry != null)
             {
-                entries[layerId] = entry;
+                entries[layerId] = new CachedLayerPackages(entry.Packages) { Distribution = entry.Distribution };
             }
         }
 
         return entries;
     }
 
+    public Task PutData(string layerId, IEnumerable<SystemPackageDto> packages, string? distribution)
+        => _cacheProvider.PutValue(KeyPrefix + layerId, new LayerEntry(packages.ToList(), distribution), Expiration);
+
     internal sealed record LayerEntry(List<SystemPackageDto> Packages, string? Distribution);
+}
+
+/// <summary>
+/// A cached layer's packages, with the distribution its os-release names, so one cache read serves
+/// both.
+/// </summary>
+public sealed class CachedLayerPackages : List<SystemPackageDto>
+{
+    public CachedLayerPackages(IEnumerable<SystemPackageDto> packages) : base(packages)
+    {
+    }
+
+    public string? Distribution { get; init; }
 }

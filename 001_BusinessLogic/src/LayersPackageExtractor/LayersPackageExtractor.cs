@@ -28,7 +28,8 @@ public class LayersPackageExtractor : ILayersPackageExtractor
         IDictionary<string, IEnumerable<SystemPackageDto>> layersFromCache, IEnumerable<ResolvedDockerImage> images)
     {
         var packagesPerLayer = new Dictionary<string, IEnumerable<SystemPackageDto>>(layersFromCache);
-        var distributionsPerLayer = new Dictionary<string, string>(await _dockerCacheHandler.GetDistributions(layersFromCache.Keys));
+        var distributionsPerLayer = layersFromCache.Where(l => l.Value is CachedLayerPackages { Distribution: not null })
+            .ToDictionary(l => l.Key, l => ((CachedLayerPackages)l.Value).Distribution!);
         foreach (var (layerId, file) in downloadedLayers)
         {
             var (packages, distribution) = await ReadLayer(file);
