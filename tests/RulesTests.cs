@@ -47,6 +47,19 @@ public class ResultBuilderStepTests
         Assert.Equal(("Debian GNU/Linux 12", ""), (first.Distribution, second.Distribution));
         Assert.Same(image, result.ImagePaths.Single());
     }
+
+    [Fact]
+    public void StageWithoutLayerEntryGetsNoLayers()
+    {
+        var stage = new ContainerStage { StageName = "final", ImageName = "b", ImageTag = "2" };
+        var image = new ResolvedDockerImage { Stages = { stage } };
+
+        var result = new ResultBuilderStep(new ConsoleLogger()).BuildResult(new[] { image }, new Dictionary<string, ICollection<LayerNode>>(),
+            new Dictionary<string, IEnumerable<SystemPackageDto>>(), new Dictionary<string, string>());
+
+        Assert.Empty(result.Layers);
+        Assert.Equal(string.Empty, stage.LayerId);
+    }
 }
 
 public class YarnProxyBuilderTests

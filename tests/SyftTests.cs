@@ -44,6 +44,28 @@ public class SyftTests
     }
 
     [Fact]
+    public async Task PullTakingLongerThanTenSecondsStillScans()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var slowDocker = Path.Combine(dir, "docker");
+        File.WriteAllText(slowDocker, "#!/bin/sh\nsleep 11\nPATH=\"${PATH#*:}\" exec docker \"$@\"\n");
+        File.SetUnixFileMode(slowDocker, UnixFileMode.UserRead | UnixFileMode.UserExecute);
+        var path = Environment.GetEnvironmentVariable("PATH");
+        Environment.SetEnvironmentVariable("PATH", $"{dir}:{path}");
+        try
+        {
+            var result = await CreateResolver().GetPackagesFromBuiltImages(
+                new[] { $"{Registry}/backend/otherimage:2.0" }, dir, "scan", "tenant", Path.Combine(dir, "result.json"));
+
+            Assert.StartsWith("Alpine", result.ImagePaths.Single().Stages.Single().Distribution);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("PATH", path);
+        }
+    }
+
+    [Fact]
     public async Task ImageMissingFromRegistryFailsNamingThePull()
     {
         var dir = Directory.CreateTempSubdirectory().FullName;

@@ -34,9 +34,8 @@ public sealed class ResultBuilderStep : IResultBuilderStep
         {
             containerStage.Distribution = GetDistribution(containerStage, distributionsPerStage);
             containerStage.LayerId = GetLastLayerId(containerStage, layersPerStage);
-            // The indexer throws when a stage has no entry, even though GetLastLayerId returns
-            // empty for that case.
-            var images = layersPerStage[containerStage.GetKey()];
+            // A stage with no entry has no layers to add, as GetLastLayerId returns empty for it.
+            var images = layersPerStage.TryGetValue(containerStage.GetKey(), out var stageLayers) ? stageLayers : [];
 
             foreach (var layer in images)
             {

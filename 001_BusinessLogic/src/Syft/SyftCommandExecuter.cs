@@ -38,7 +38,7 @@ public class SyftCommandExecuter : ISyftCommandExecuter
                 args, 
                 retrieveOutput ? ProcessCapture.Both() : new ProcessCapture(), 
                 _environmentVariables, 
-                secondsTimeout: 10);
+                secondsTimeout: 1800);
 
         if (process.ExitCode != 0)
         {
@@ -56,7 +56,7 @@ public class SyftCommandExecuter : ISyftCommandExecuter
                 $"pull {QuoteArgument(image)}",
                 retrieveOutput ? ProcessCapture.Both() : new ProcessCapture(),
                 _environmentVariables,
-                secondsTimeout: 10);
+                secondsTimeout: 1800);
 
         if (process.ExitCode != 0)
         {

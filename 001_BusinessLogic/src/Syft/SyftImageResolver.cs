@@ -71,9 +71,8 @@ public class SyftImageResolver : ISyftImageResolver, IBuiltImagesResolver
                 result.Layers.TryAdd(GetLayerHash(syftOutput.Source.Target.Layers[i].Digest), new ContainerLayer(parentLayerId, i == syftOutput.Source.Target.Layers.Count-1 ? ExtractPackages(syftOutput.Artifacts.DistinctBy(a => a.Identifier).Where(a => !a.Name.IsNullOrEmpty() && !a.Version.IsNullOrEmpty())) : null));
             }
             dockerImage.Stages.First().Distribution = syftOutput?.Distro?.Distribution;
-            // Result.Layers holds layers from all images processed so far, so Last() is the most
-            // recently added key.
-            dockerImage.Stages.Last().LayerId = result.Layers.Any() ? result.Layers.Last().Key : string.Empty;
+            // The stage's layer is this image's own top layer, even when an earlier image added it.
+            dockerImage.Stages.Last().LayerId = syftOutput?.Source.Target.Layers.Count > 0 ? GetLayerHash(syftOutput.Source.Target.Layers.Last().Digest) : string.Empty;
         }
         
         // The full result is written out as JSON before it is returned.
