@@ -73,7 +73,8 @@ public static class YarnExample
     private static Proxy ToProxy(Uri uri)
     {
         var user = uri.UserInfo.Split(':');
-        return new Proxy { Host = uri.Host, Port = uri.Port, User = user[0], Password = user.ElementAtOrDefault(1) };
+        return new Proxy { Host = uri.Host, Port = uri.Port, User = Uri.UnescapeDataString(user[0]),
+            Password = user.Length > 1 ? Uri.UnescapeDataString(user[1]) : null };
     }
 
     private static string? Existing(string folder, string name)

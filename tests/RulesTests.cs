@@ -70,11 +70,11 @@ public class YarnProxyBuilderTests
         var (http, https) = new YarnProxyBuilder().GetProxy(new Dictionary<ProxyType, Peldera.SourceResolver.Infrastructure.HttpRequests.Proxy>
         {
             [ProxyType.Http] = new Peldera.SourceResolver.Infrastructure.HttpRequests.Proxy { Host = "proxy.local", Port = 3128, User = "u" },
-            [ProxyType.Https] = new() { Host = "secure.local", Port = 8443, User = "u", Password = "p" }
+            [ProxyType.Https] = new() { Host = "secure.local", Port = 8443, User = "u@corp", Password = "p:w/d" }
         });
 
         Assert.Equal("http://proxy.local:3128", http);
-        Assert.Equal("http://u:p@secure.local:8443", https);
+        Assert.Equal("http://u%40corp:p%3Aw%2Fd@secure.local:8443", https);
     }
 }
 

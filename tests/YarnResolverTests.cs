@@ -20,7 +20,7 @@ namespace Backend.Tests;
 
 public class YarnResolverTests : IDisposable
 {
-    private const string Rc = "registry \"http://127.0.0.1:9/\"\nyarn-path \"./missing/yarn.js\"\n";
+    private const string Rc = "registry \"http://127.0.0.1:9/\"\nyarn-path \"./missing/yarn.js\"\nhttps-proxy: \"http://old.proxy:1\"\n";
     private readonly string _dir = Directory.CreateTempSubdirectory("yarn-tests-").FullName;
 
     public void Dispose() => Directory.Delete(_dir, true);
@@ -50,7 +50,7 @@ public class YarnResolverTests : IDisposable
     public async Task J5_FailedInstallWithPartialResultsInstallsOneByOneAndRestoresManifests()
     {
         var root = Write("package.json", """{"private":true,"workspaces":["ws"],"dependencies":{"local-pkg":"file:./local-pkg","gone":"file:./missing-folder"}}""" + "\n");
-        var ws = Write("ws/package.json", "{\n  \"name\": \"ws\",\n  \"devDependencies\": { \"gone-dev\": \"file:./nowhere\" }\n}");
+        var ws = Write("ws/package.json", $"{{\n  \"name\": \"@t/web\", \"version\": \"1.0.0\",\n  \"dependencies\": {{ \"local-pkg\": \"file:{Full("local-pkg")}\" }},\n  \"devDependencies\": {{ \"gone-dev\": \"file:./nowhere\" }}\n}}");
         Write("local-pkg/package.json", """{"name":"local-pkg","version":"1.0.0"}""");
         Write(".yarnrc", "registry \"http://127.0.0.1:9/\"\n");
 
@@ -60,6 +60,7 @@ public class YarnResolverTests : IDisposable
         Assert.Equal("local-pkg@1.0.0", Path(results[0].Dependencies.Single()));
         Assert.Equal(new MissingPackage("gone", "file:./missing-folder", false), results[0].PotentialPrivatePackages.Single());
         Assert.Equal(new MissingPackage("gone-dev", "file:./nowhere", true), results[1].PotentialPrivatePackages.Single());
+        Assert.Equal("local-pkg@1.0.0", Path(results[1].Dependencies.Single()));
         Assert.Equal((root, ws), (Read("package.json"), Read("ws/package.json")));
         Assert.True(File.Exists(Full(".yarnrc")));
     }
@@ -77,6 +78,7 @@ public class YarnResolverTests : IDisposable
         Assert.Equal(DependencyResolverStatus.Success, results.Single().Status);
         Assert.Contains("https-proxy: \"http://127.0.0.1:3129\"", Read("seen"));
         Assert.DoesNotContain("yarn-path", Read("seen"));
+        Assert.DoesNotContain("old.proxy", Read("seen"));
         Assert.Equal(Rc, Read(".yarnrc"));
     }
 

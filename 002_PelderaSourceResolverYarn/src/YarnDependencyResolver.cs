@@ -120,7 +120,7 @@ public sealed partial class YarnDependencyResolver : IDependencyResolver
 			// Both config files are snapshotted before CleanYarnPath or BuildProxies may edit
 			// them, so the finally block below can write the original content back.
 			var (yarnrcFile, configFileOriginalContent) = await CollectYarnRcFile(manifestFileLocation, yarnResolveOptions.YarnRc);
-			var (yarnRcYmlFile, ymlConfigOriginalContent) = await CollectYarnRcFile(manifestFileLocation, yarnResolveOptions.YarnRcYml);
+			var (yarnRcYmlFile, ymlConfigOriginalContent) = await CollectYarnRcFile(manifestFileLocation, yarnResolveOptions.YarnRcYml, ".yarnrc.yml");
 
 			var configList = new List<string> { yarnrcFile, yarnRcYmlFile };
 
@@ -135,7 +135,7 @@ public sealed partial class YarnDependencyResolver : IDependencyResolver
 				_logger.Error("Yarn package manager is not installed");
 				_fileSystem.RestoreContent(yarnRcYmlFile, ymlConfigOriginalContent);
 				_fileSystem.RestoreContent(yarnrcFile, configFileOriginalContent);
-				return _dependencyResolutionService.EndDependencyResolution().ToArray();
+				return (_scanArguments.ShouldUseNewTreeStructure ? _dependencyResolutionService.EndDependencyResolution() : _dependencyResolutionService.EndDependencyResolutionOldTree()).ToArray();
 			}
 
 			if (!_scanArguments.Proxies.IsNullOrEmpty())
@@ -170,10 +170,9 @@ public sealed partial class YarnDependencyResolver : IDependencyResolver
 			finally
 			{
 				// Runs whether resolution succeeds or throws, undoing proxy and path edits to both
-				// config files. An option left empty falls on the default .yarnrc with empty content,
-				// so the yml one is restored first and a given .yarnrc at that path is written last.
-				_fileSystem.RestoreContent(yarnRcYmlFile, ymlConfigOriginalContent);
+				// config files.
 				_fileSystem.RestoreContent(yarnrcFile, configFileOriginalContent);
+				_fileSystem.RestoreContent(yarnRcYmlFile, ymlConfigOriginalContent);
 			}
 			
 			// Results stay null only when an exception was caught, and the results are then built
@@ -190,15 +189,16 @@ public sealed partial class YarnDependencyResolver : IDependencyResolver
 
 	private async Task<(string YarnrcFile, string FileConfig)> CollectYarnRcFile(
 		string manifestFileLocation,
-		string yarnrcFile
+		string yarnrcFile,
+		string defaultFileName = ".yarnrc"
 	)
 	{
-		// When no path is given, the default .yarnrc beside the manifest is used with empty
+		// When no path is given, the default file beside the manifest is used with empty
 		// original content, so a later restore removes the file that BuildProxies may create there.
 		var configFileOriginalContent = string.Empty;
 		if (yarnrcFile.IsNullOrEmpty())
 		{
-			yarnrcFile = Path.Combine(manifestFileLocation, ".yarnrc");
+			yarnrcFile = Path.Combine(manifestFileLocation, defaultFileName);
 		}
 		else
 		{

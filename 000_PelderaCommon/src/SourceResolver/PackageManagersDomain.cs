@@ -124,6 +124,7 @@ namespace Peldera.SourceResolver.PackageManagersDomain.Models.PackageJson
 {
     public sealed class PackageJsonDto
     {
+        public string? Name { get; set; }
         public IDictionary<string, string>? Dependencies { get; set; }
         public IDictionary<string, string>? DevDependencies { get; set; }
     }

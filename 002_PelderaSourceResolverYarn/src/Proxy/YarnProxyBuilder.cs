@@ -44,7 +44,7 @@ public sealed class YarnProxyBuilder : IYarnProxyBuilder
             return string.Format(ProxyNoAuth, proxyData.Host, proxyData.Port);
         }
 
-        return string.Format(ProxyWithAuth, proxyData.User, proxyData.Password, proxyData.Host,
+        return string.Format(ProxyWithAuth, Uri.EscapeDataString(proxyData.User), Uri.EscapeDataString(proxyData.Password), proxyData.Host,
             proxyData.Port);
     }
 }

@@ -154,9 +154,8 @@ public sealed class YarnCommandExecutor : IYarnCommandExecutor
         {
             var failedToInstallWorkspace = new List<MissingPackage>();
             var jsonManifest = ParsePackageJsonFile(value);
-            // The workspace name is the parent folder of the manifest, e.g.
-            // "packages/web/package.json" gives "web".
-            var workspace = Path.GetFileName(Path.GetDirectoryName(path));
+            // The workspace name is the package name in its manifest, which yarn workspace expects.
+            var workspace = jsonManifest.Name;
 
             var partialRes = await InstallWorkspaceDependencies(workingDirectory,
                 workspace, jsonManifest.Dependencies, useDefaultRegistry);

@@ -129,7 +129,7 @@ public sealed class YarnConfig : IYarnConfig
             (await _fileSystem.ReadFileAsync(config)).Split(
                 new[] { "\r\n", "\n", Environment.NewLine },
                 StringSplitOptions.RemoveEmptyEntries)
-            .Where(line => !line.Contains("proxy "))
+            .Where(line => !line.Contains("proxy ") && !line.Contains("proxy:"))
             .Concat(proxiesToAdd);
 
         await _fileSystem.WriteFileAsync(config,
