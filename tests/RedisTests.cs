@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Text.Json;
 using Autofac;
+using Microsoft.AspNetCore.Http;
 using Peldera.Distributed.Cache;
 using Peldera.Distributed.Queue;
 using Peldera.Distributed.Redis;
@@ -147,6 +148,23 @@ public class RedisTests
             Assert.Equal(activity.Id, received.Context.ApmTraceContext.TraceData);
             Assert.Equal(activity.Id, received.TransactionParent);
         }
+    }
+
+    [Fact]
+    public async Task J10_RequestIdAndTenantHeadersAreReadInAnyLetterCase()
+    {
+        var http = new DefaultHttpContext();
+        http.Request.Headers["x-request-id"] = "req-from-header";
+        http.Request.Headers["x-tenant-id"] = "tenant-from-header";
+        var builder = new ContainerBuilder();
+        builder.RegisterModule<RedisRegistrarModule>();
+        builder.RegisterInstance(new ConsoleLogger()).As<IExtendedLogger>();
+        builder.RegisterInstance(new HttpContextAccessor { HttpContext = http }).As<IHttpContextAccessor>();
+        await using var container = builder.Build();
+
+        var context = container.Resolve<IRedisRequestProvider>().GetCurrentRedisRequestContext();
+
+        Assert.Equal(("req-from-header", "tenant-from-header"), (context.RequestId, context.TenantId));
     }
 
     [Fact]

@@ -29,17 +29,17 @@ namespace Peldera.Distributed.Redis.ErrorHandling
         {
             try
             {
-                // Acknowledged before the copy: if the add then fails, the message is gone from
-                // the pending list and only the error log records it.
-                await _acknowledger.AcknowledgeConsumedMessage(redisStreamMessage.Id, consumerContext.Stream,
-                    consumerContext.Group);
-
                 var queueName = consumerContext.Stream + ":Failed";
 
                 await _redisDatabaseProvider.GetDatabase().StreamAddAsync(
                     queueName,
                     redisStreamMessage.ToNameValueEntries(),
                     maxLength: _configuration.DefaultMaxStreamSize);
+
+                // Acknowledged after the copy: if the add fails, the message stays pending and a
+                // later scan of the pending list sends it again.
+                await _acknowledger.AcknowledgeConsumedMessage(redisStreamMessage.Id, consumerContext.Stream,
+                    consumerContext.Group);
             }
             catch (Exception ex)
             {

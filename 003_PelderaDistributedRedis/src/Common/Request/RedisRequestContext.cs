@@ -41,9 +41,9 @@ namespace Peldera.Distributed.Redis.Common.Request
 
             try
             {
-                // Deserialize may return null for the literal "null"; the lookups below rely on a
-                // non-null dictionary.
-                metadataDictionary = JsonSerializer.Deserialize<Dictionary<string, object>>(jsonStringBody);
+                // Deserialize returns null for the literal "null", which also leaves the dictionary
+                // empty.
+                metadataDictionary = JsonSerializer.Deserialize<Dictionary<string, object>>(jsonStringBody) ?? metadataDictionary;
             }
             catch (Exception)
             {

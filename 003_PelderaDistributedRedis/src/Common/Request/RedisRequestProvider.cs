@@ -57,7 +57,7 @@ namespace Peldera.Distributed.Redis.Common.Request
                 context = new RedisRequestContext
                 {
                     RequestId = requestId ?? context?.RequestId ?? Guid.NewGuid().ToString(),
-                    TenantId = tenantId ?? context?.TenantId,
+                    TenantId = tenantId ?? context?.TenantId ?? "Unknown",
                     ApmTraceContext = context?.ApmTraceContext ?? _logger.GetTracingData()
                 };
             }
@@ -74,7 +74,7 @@ namespace Peldera.Distributed.Redis.Common.Request
         /// </summary>
         private string GetValueFromHttpHeader(string key)
         {
-            if (_httpContextAccessor?.HttpContext?.Request.Headers.FirstOrDefault(pair => key == pair.Key && 
+            if (_httpContextAccessor?.HttpContext?.Request.Headers.FirstOrDefault(pair => string.Equals(key, pair.Key, StringComparison.OrdinalIgnoreCase) && 
                     !string.IsNullOrEmpty(pair.Value))
                 is {} keyValuePair)
             {
