@@ -133,8 +133,8 @@ public sealed partial class YarnDependencyResolver : IDependencyResolver
 			if (!await _yarnCommandExecutor.IsInstalled())
 			{
 				_logger.Error("Yarn package manager is not installed");
-				_fileSystem.RestoreContent(yarnRcYmlFile, ymlConfigOriginalContent);
 				_fileSystem.RestoreContent(yarnrcFile, configFileOriginalContent);
+				_fileSystem.RestoreContent(yarnRcYmlFile, ymlConfigOriginalContent);
 				return (_scanArguments.ShouldUseNewTreeStructure ? _dependencyResolutionService.EndDependencyResolution() : _dependencyResolutionService.EndDependencyResolutionOldTree()).ToArray();
 			}
 
